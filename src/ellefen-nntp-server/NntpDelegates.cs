@@ -1,0 +1,5 @@
+namespace Oblatra.Nntp
+{
+	public delegate NntpAuthenticator NntpCreateAuthenticatorDelegate();
+	public delegate void NntpWriteMessageEventHandler(string message);
+}
