@@ -360,7 +360,7 @@ namespace Oblatra.Nntp
 			foreach(string dir in Directory.GetDirectories(baseDir))
 			{
 				// get the name of the directory
-				string groupName = dir.Substring(dir.LastIndexOf(@"\")+1);
+				string groupName = Path.GetFileName(dir);
 				// create and register an group with the name
 				groups.Add(groupName.ToLower(), new FlatfileGroup(groupName, baseDir));
 			}
@@ -400,7 +400,7 @@ namespace Oblatra.Nntp
 		/// <param name="baseDir">The directory holding the directory of this group.</param>
 		public FlatfileGroup(string name, string baseDir) : base(name)
 		{
-			this.dir = baseDir + @"\" + name;
+			this.dir = Path.Combine(baseDir, name);
 			this.createDate = Directory.GetCreationTime(this.dir);
 
 			// populate this group with it's messages
@@ -462,7 +462,7 @@ namespace Oblatra.Nntp
 			lock(postLock)
 			{
 				int id = this.LastID+1;
-				string path = dir + @"\" + id + ".msg";
+				string path = Path.Combine(dir, id + ".msg");
 				// write a file
 				using(StreamWriter file = new StreamWriter(path, false))
 				{
