@@ -12,13 +12,13 @@ namespace Oblatra.Nntp
 		static void Main(string[] args)
 		{
 			// load the repository:
-			Repository rep = new FlatfileRepository(@"C:\nntp-rep");
+			Repository rep = new FlatfileRepository(args.Length > 0 ? args[0] : @"C:\nntp-rep");
 
 			WriteMessage("Starting EllefenNntp-applikation, version " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
 			NntpListener nntp = new NntpListener(rep, new NntpCreateAuthenticatorDelegate(NoNntpAuthenticator.GetFactory));
 			nntp.WriteMessage+=new NntpWriteMessageEventHandler(WriteMessage);
 			nntp.StartTcpListener(IPAddress.Any, 119);
-			nntp.StartSslListener(IPAddress.Any, 563);
+			nntp.StartSslListener(IPAddress.Any, 563, args.Length > 1 ? args[1] : @"C:\server.pfx", args.Length > 2 ? args[2] : "PFX_PASSWORD");
 			
 			Console.ReadLine();
 			nntp.Stop();

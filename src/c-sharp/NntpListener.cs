@@ -115,10 +115,12 @@ namespace Oblatra.Nntp
 		/// </summary>
 		/// <param name="localaddr">Local address to bind to.</param>
 		/// <param name="port">Local port to bind to.</param>
-		public void StartSslListener(IPAddress localaddr, int port)
+		/// <param name="pfxFile">The PFX file holding the server's certificate.</param>
+		/// <param name="pfxPassword">The password of the PFX file.</param>
+		public void StartSslListener(IPAddress localaddr, int port, string pfxFile, string pfxPassword)
 		{
 			// Use the default cert:
-			CertificateStore certStore = CertificateStore.CreateFromPfxFile(@"C:\server.pfx","PFX_PASSWORD");
+			CertificateStore certStore = CertificateStore.CreateFromPfxFile(pfxFile,pfxPassword);
 			Certificate defaultCert = certStore.FindCertificateByUsage(new string[] { "1.3.6.1.5.5.7.3.1" } );
 
 

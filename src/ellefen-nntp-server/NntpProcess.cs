@@ -34,7 +34,7 @@ namespace Oblatra.Nntp
 			stream=socket.GetStream();
 			writer = new StreamDebugWriter(stream);
 			writer.AutoFlush=true;
-			reader = new StreamReader(stream,Encoding.GetEncoding(1252));
+			reader = new StreamReader(stream,CodePagesEncodingProvider.Instance.GetEncoding(1252));
 		} 
 
 		public void Stop() {
