@@ -161,6 +161,9 @@ namespace Oblatra.Nntp
 		// the SSL-port. It will hand the socket over to a new NntpProcess.
 		private void sslConnectCallBack(IAsyncResult ar)
 		{
+			// closing the socket on Stop completes the pending accept
+			if (stop)
+				return;
 			SecureSocket s = (SecureSocket) ((SecureSocket) ar.AsyncState).EndAccept(ar);
 			OnWriteMessage("Received SSL-connection from " + s.RemoteEndPoint.ToString());
 			// create an NntpProcess to handle the communication

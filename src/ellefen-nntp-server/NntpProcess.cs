@@ -259,8 +259,9 @@ namespace Oblatra.Nntp
 		}
 
 		void writeBody(Message message) {
-			StreamWriter w = new StreamWriter(stream,Encoding.UTF8);
+			StreamWriter w = new StreamWriter(stream,new UTF8Encoding(false));
 			w.AutoFlush = true;
+			w.NewLine = "\r\n";
 			StringReader sr = new StringReader(message.Body);
 
 			while (sr.Peek()!=-1) {
