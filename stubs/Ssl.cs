@@ -16,8 +16,6 @@ namespace Org.Mentalis.Security.Ssl
 	[Flags]
 	public enum SecureProtocol
 	{
-		/// <summary>SSL 3.0.</summary>
-		Ssl3 = 1,
 		/// <summary>TLS 1.0.</summary>
 		Tls1 = 2
 	}

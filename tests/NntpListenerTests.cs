@@ -77,9 +77,18 @@ namespace Oblatra.Nntp.Tests
 		public void ReaderSessionOverTcp()
 		{
 			NntpClient client = TcpSession(new DummyRepository());
+			// clients that are gone before the greeting or a reply is written leave the others served
+			TcpClient reset = new TcpClient("127.0.0.1", TcpPort);
+			reset.LingerState = new LingerOption(true, 0);
+			reset.Close();
+			TcpClient dropped = new TcpClient("127.0.0.1", TcpPort);
+			dropped.GetStream().Read(new byte[100], 0, 100);
+			dropped.LingerState = new LingerOption(true, 0);
+			dropped.GetStream().Write(Encoding.ASCII.GetBytes(new StringBuilder().Insert(0, "LIST\r\n", 50).ToString()));
+			dropped.Close();
 			Assert.Equal("201 oblatra news server ready - posting not allowed", client.Send("MODE READER"));
 			Assert.Equal("215 list of groups follows", client.Send("LIST"));
-			Assert.Equal(new[] { "c-sharp 2 False", "visual_basic 2 False" }, client.ReadBlock());
+			Assert.Equal(new[] { "c-sharp 103 101 n", "visual_basic 110 102 n" }, client.ReadBlock());
 			Assert.Equal("211 2 102 110 visual_basic group selected", client.Send("GROUP visual_basic"));
 			Assert.Equal("223 110 <110@dummy.example> article retrieved - request text separately", client.Send("NEXT"));
 			Assert.Equal("220 102 <102@dummy.example> article retrieved - head and body follow", client.Send("ARTICLE 102"));
@@ -92,12 +101,12 @@ namespace Oblatra.Nntp.Tests
 			Assert.Equal("När jag försöker använda en variabel utan att dim:a den så blir", client.ReadBlock()[0]);
 			Assert.Equal("223 110 <110@dummy.example> article retrieved - request text separately", client.Send("STAT 110"));
 			Assert.Equal("224 Overview information follows", client.Send("XOVER 100-200"));
-			Assert.Equal(new[] { "102\tOption strict ger kompileringsfel\tOlle Provsson\t\t102\t\t\t", "110\tVB vs C#\tNils Demo\t\t110\t\t\t" }, client.ReadBlock());
+			Assert.Equal(new[] { "102\tOption strict ger kompileringsfel\tOlle Provsson\t\t<102@dummy.example>\t\t\t", "110\tVB vs C#\tNils Demo\t\t<110@dummy.example>\t\t\t" }, client.ReadBlock());
 			Assert.Equal("221 Header follows", client.Send("XHDR subject 100-200"));
 			Assert.Equal(new[] { "102 Option strict ger kompileringsfel", "110 VB vs C#" }, client.ReadBlock());
 			Assert.Matches(@"^111 \d{14}$", client.Send("DATE"));
 			Assert.Equal("231 list of new newsgroups follows", client.Send("NEWGROUPS 000101 000000"));
-			Assert.Equal(new[] { "c-sharp", "visual_basic" }, client.ReadBlock());
+			Assert.Equal(new[] { "c-sharp 103 101 n", "visual_basic 110 102 n" }, client.ReadBlock());
 			Assert.Equal("215 good bye", client.Send("QUIT"));
 			Assert.True(client.IsClosed());
 		}
@@ -114,17 +123,20 @@ namespace Oblatra.Nntp.Tests
 			File.WriteAllText(Path.Combine(group, "2.msg"), "From:Fru Exempel\nSubject:Second\n\nSecond body line\n");
 			NntpClient client = TcpSession(new FlatfileRepository(folder));
 			Assert.Equal("215 list of groups follows", client.Send("LIST"));
-			Assert.Equal(new[] { "c-sharp 2 True" }, client.ReadBlock());
+			Assert.Equal(new[] { "c-sharp 2 1 y" }, client.ReadBlock());
 			Assert.Equal("211 2 1 2 c-sharp group selected", client.Send("GROUP c-sharp"));
 			Assert.StartsWith("220 2 <2@flatfile.example> ", client.Send("ARTICLE 2"));
 			List<string> article = client.ReadBlock();
 			Assert.Equal(new[] { "From: Fru Exempel", "Subject: Second" }, article.GetRange(0, 2));
 			Assert.Equal("Second body line", article[6]);
 			Replies(client, "340", "POST");
-			Replies(client, "240", "From: Olle\r\nNewsgroups: c-sharp\r\nSubject: Posted\r\n\r\nPosted body\r\n.");
+			// cross-posted, with a folded header line and a body beyond ASCII
+			Replies(client, "240", "From: Olle\r\nNewsgroups: c-sharp,misc\r\nSubject: Posted\r\n and folded\r\nReferences: <2@flatfile.example>\r\n\r\nPosted bödy\r\n.");
 			Assert.True(File.Exists(Path.Combine(group, "3.msg")));
 			Assert.StartsWith("222 3 ", client.Send("BODY 3"));
-			Assert.Equal("Posted body", client.ReadBlock()[0]);
+			Assert.Equal("Posted bödy", client.ReadBlock()[0]);
+			Assert.Equal("224 Overview information follows", client.Send("XOVER 3-3"));
+			Assert.Equal("<2@flatfile.example>", client.ReadBlock()[0].Split('\t')[5].Trim());
 		}
 
 		/// <summary>
@@ -151,6 +163,9 @@ namespace Oblatra.Nntp.Tests
 			Assert.Equal("211 2 101 103 c-sharp group selected", client.Send("GROUP c-sharp"));
 			Assert.StartsWith("220 103 ", client.Send("ARTICLE 103"));
 			Assert.Contains("Båda använder ju semikolon och måsvingar", client.ReadBlock());
+			// a connection that closes before the handshake leaves the listener serving
+			new TcpClient("127.0.0.1", SslPort).Close();
+			Assert.StartsWith("200 ", new NntpClient(SslPort, certificate).ReadLine());
 		}
 
 		/// <summary>

@@ -125,7 +125,7 @@ namespace Oblatra.Nntp
 
 
 			// fire it up, client authentication currently not used.
-			SecurityOptions options = new SecurityOptions(SecureProtocol.Ssl3 | SecureProtocol.Tls1, defaultCert, ConnectionEnd.Server);
+			SecurityOptions options = new SecurityOptions(SecureProtocol.Tls1, defaultCert, ConnectionEnd.Server);
 			this.sslSocket = new SecureSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp, options);
 
 			// bind to the local port
@@ -167,7 +167,18 @@ namespace Oblatra.Nntp
 			SecureSocket s = (SecureSocket) ((SecureSocket) ar.AsyncState).EndAccept(ar);
 			OnWriteMessage("Received SSL-connection from " + s.RemoteEndPoint.ToString());
 			// create an NntpProcess to handle the communication
-			NntpProcess proc = new NntpProcess(new NntpSslSocket(s), rep, authenticationFactory());
+			NntpProcess proc;
+			try
+			{
+				proc = new NntpProcess(new NntpSslSocket(s), rep, authenticationFactory());
+			}
+			catch (Exception)
+			{
+				// the client failed the handshake: drop it and wait for the next one
+				s.Close();
+				sslSocketBlock.Set();
+				return;
+			}
 			this.processes.Add(proc);
 			// start that thread
 			Thread t = new Thread(new ThreadStart(proc.Start));

@@ -531,6 +531,9 @@ namespace Oblatra.Nntp
 				{
 					// SomeHeader:some data, possibly long;;
 					string[] vars = line.Split(new char[]{':'}, 2);
+					// a line without a colon holds no header
+					if (vars.Length < 2)
+						continue;
 					string data = vars[1];
 					while (data.EndsWith(";"))
 						data = data + "\r\n" + file.ReadLine();

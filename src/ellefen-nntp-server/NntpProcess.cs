@@ -34,7 +34,7 @@ namespace Oblatra.Nntp
 			stream=socket.GetStream();
 			writer = new StreamDebugWriter(stream);
 			writer.AutoFlush=true;
-			reader = new StreamReader(stream,CodePagesEncodingProvider.Instance.GetEncoding(1252));
+			reader = new StreamReader(stream,new UTF8Encoding(false));
 		} 
 
 		public void Stop() {
@@ -44,7 +44,13 @@ namespace Oblatra.Nntp
 		}
 
 		public void Start() {
-			writer.WriteLine("200 oblatra news server ready - posting allowed");
+			try {
+				writer.WriteLine("200 oblatra news server ready - posting allowed");
+			}
+			catch(IOException) {
+				// the client is gone already
+				stop=true;
+			}
 			do {
 				string command;
 				try {
@@ -104,6 +110,10 @@ namespace Oblatra.Nntp
 				else 
 					notImplemented();
 			}
+			catch (IOException) {
+				// the connection is gone
+				stop=true;
+			}
 			catch (Exception) {
 				writer.WriteLine("500 unknown internal error");
 			}
@@ -128,7 +138,7 @@ namespace Oblatra.Nntp
 			else {
 				writer.WriteLine("215 list of groups follows");
 				foreach (Group group in rep.Groups) {
-					if (authenticator.CanRead(group.Name)) writer.WriteLine("{0} {1} {2}", group.Name, group.Count, group.CanPost);
+					if (authenticator.CanRead(group.Name)) writer.WriteLine("{0} {1} {2} {3}", group.Name, group.LastID, group.FirstID, group.CanPost?"y":"n");
 				}
 				writer.WriteLine(".");
 			}
@@ -178,7 +188,7 @@ namespace Oblatra.Nntp
 						writer.Write(message.ID+"\t");
 
 						writer.Write(util["subject"]);
-						writer.WriteLine("\t{0}\t{1}\t{2}\t{3}\t{4}\t{5}", util["from"], util["date"], message.ID,"","","");
+						writer.WriteLine("\t{0}\t{1}\t{2}\t{3}\t{4}\t{5}", util["from"], util["date"], message.MessageID, util["references"],"","");
 					}
 
 				}
@@ -307,7 +317,7 @@ namespace Oblatra.Nntp
 				while ((line=reader.ReadLine())!=".") {
 					string[] split=line.Split(':');
 					if (split[0].ToLower()=="newsgroups")
-						group=rep.GetGroup(split[1].Trim());
+						group=rep.GetGroup(split[1].Split(',')[0].Trim());
 					sb.Append(line).Append(Environment.NewLine);
 				}
 
@@ -411,7 +421,7 @@ namespace Oblatra.Nntp
 					if (group.CreatedDate>date)
 						if (split.Length<4 || group.Name.StartsWith(split[3]))
 							if (authenticator.CanRead(group.Name))
-								writer.WriteLine(group.Name);
+								writer.WriteLine("{0} {1} {2} {3}", group.Name, group.LastID, group.FirstID, group.CanPost?"y":"n");
 				}
 				writer.WriteLine(".");
 			}
