@@ -40,7 +40,6 @@ namespace Oblatra.Nntp
 		public void Stop() {
 			stop=true;
 			socket.Close();
-			socket.Close();
 		}
 
 		public void Start() {
