@@ -217,10 +217,8 @@ namespace Oblatra.Nntp
 				}
 				else {
 					// number
-					int messageId;
 					try {
-						messageId = Convert.ToInt32(parameter);
-						selectedMessageIndex=messageId;
+						selectedMessageIndex=Convert.ToInt32(parameter);
 					} 
 					catch(System.FormatException) {
 						writer.WriteLine("501 command syntax error");
@@ -232,22 +230,22 @@ namespace Oblatra.Nntp
 					writer.WriteLine("423 no such article number in this group");
 					return;
 				}
-				string messageId1 = message.MessageID;
-				if (messageId1==null || messageId1.Length==0) messageId1="<0>";
+				string messageId = message.MessageID;
+				if (messageId==null || messageId.Length==0) messageId="<0>";
 
 				// if command = article:
 				if (sendHeader) {
-					if (sendBody) writer.WriteLine("220 {0} {1} article retrieved - head and body follow", message.ID, messageId1);
+					if (sendBody) writer.WriteLine("220 {0} {1} article retrieved - head and body follow", message.ID, messageId);
 				}
 
 				// head command
-				if (sendHeader && !sendBody) writer.WriteLine("221 {0} {1} article retrieved - head follows", message.ID, messageId1);
+				if (sendHeader && !sendBody) writer.WriteLine("221 {0} {1} article retrieved - head follows", message.ID, messageId);
 
 				//body command
-				if (!sendHeader) if (sendBody) writer.WriteLine("222 {0} {1} article retrieved - body follow", message.ID, messageId1);
+				if (!sendHeader) if (sendBody) writer.WriteLine("222 {0} {1} article retrieved - body follow", message.ID, messageId);
 
 				// stat command
-				if (!sendHeader && !sendBody) writer.WriteLine("223 {0} {1} article retrieved - request text separately", message.ID, messageId1);
+				if (!sendHeader && !sendBody) writer.WriteLine("223 {0} {1} article retrieved - request text separately", message.ID, messageId);
 
 				if (sendHeader) {
 					writeHead(message);
@@ -385,8 +383,7 @@ namespace Oblatra.Nntp
 					writer.WriteLine("421 no next article in this group");
 				else {
 					Message message=selectedGroup.GetArticle(nextId);
-					string messageId=message.MessageID.Length>0?message.MessageID:"";
-					writer.WriteLine("223 {0} {1} article retrieved - request text separately", nextId, messageId);
+					writer.WriteLine("223 {0} {1} article retrieved - request text separately", nextId, message.MessageID);
 					selectedMessageIndex=nextId;
 				}					
 			}
