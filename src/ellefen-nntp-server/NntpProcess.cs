@@ -234,15 +234,13 @@ namespace Oblatra.Nntp
 				if (messageId==null || messageId.Length==0) messageId="<0>";
 
 				// if command = article:
-				if (sendHeader) {
-					if (sendBody) writer.WriteLine("220 {0} {1} article retrieved - head and body follow", message.ID, messageId);
-				}
+				if (sendHeader && sendBody) writer.WriteLine("220 {0} {1} article retrieved - head and body follow", message.ID, messageId);
 
 				// head command
 				if (sendHeader && !sendBody) writer.WriteLine("221 {0} {1} article retrieved - head follows", message.ID, messageId);
 
 				//body command
-				if (!sendHeader) if (sendBody) writer.WriteLine("222 {0} {1} article retrieved - body follow", message.ID, messageId);
+				if (!sendHeader && sendBody) writer.WriteLine("222 {0} {1} article retrieved - body follow", message.ID, messageId);
 
 				// stat command
 				if (!sendHeader && !sendBody) writer.WriteLine("223 {0} {1} article retrieved - request text separately", message.ID, messageId);
