@@ -138,7 +138,7 @@ namespace Oblatra.Nntp
 	}
 
 	/// <summary>
-	/// A dummy implementation of a IGroup for testing.
+	/// A dummy implementation of a Group for testing.
 	/// </summary>
 	public class DummyGroup : Group
 	{
@@ -157,7 +157,7 @@ namespace Oblatra.Nntp
 			this.createDate = createDate;
 		}
 
-		#region IGroup Members
+		#region Group Members
 
 		public override IEnumerable Messages
 		{
@@ -275,7 +275,7 @@ namespace Oblatra.Nntp
 			}
 		}
 
-		#region IMessage Members
+		#region Message Members
 		/// <summary>
 		/// Subject of this message.
 		/// </summary>
@@ -325,7 +325,7 @@ namespace Oblatra.Nntp
 	}
 
 	/// <summary>
-	/// A dummy implementation of a IMessage for testing.
+	/// A dummy implementation of a Message for testing.
 	/// </summary>
 	public class DummyMessage : Message
 	{
@@ -366,7 +366,7 @@ namespace Oblatra.Nntp
 			}
 		}
 
-		#region IRepository Members
+		#region Repository Members
 		public override IEnumerable Groups
 		{
 			get{ return groups.Values; }
@@ -413,7 +413,7 @@ namespace Oblatra.Nntp
 			}
 		}
 
-		#region IGroup Members
+		#region Group Members
 		public override int FirstID
 		{
 			get
@@ -501,7 +501,7 @@ namespace Oblatra.Nntp
 			loadHead();
 		}
 
-		#region IMessage Members
+		#region Message Members
 		public override string MessageID
 		{
 			get { return "<" + id + "@flatfile.example>"; }
